@@ -61,7 +61,7 @@ namespace AutoUpdateHelper
                 "        static string AnalyzeExtractedFiles()\r\n" +
                 "        {\r\n" +
                 "            string parentFile = null;\r\n" +
-                "            File.ReadAllLines(@\"TempUpdate\\ExtractedFiles.txt\").ToList().ForEach(line =>\r\n" +
+                "            File.ReadAllLines(Path.Combine(\"TempUpdate\", \"ExtractedFiles.txt\")).ToList().ForEach(line =>\r\n" +
                 "                {\r\n" +
                 "                    string[] values = line.Split(':');\r\n" +
                 "                    string fName = values[0];\r\n" +
@@ -90,7 +90,7 @@ namespace AutoUpdateHelper
                 "\r\n" +
                 "                string oldName = name;\r\n" +
                 "                name = name.Substring(0, name.Length - \".parent\".Length);\r\n" +
-                "                File.Move(@\"TempUpdate\\\" + oldName, @\"TempUpdate\\\" + name);\r\n" +
+                "                File.Move(Path.Combine(\"TempUpdate\", oldName), Path.Combine(\"TempUpdate\", name));\r\n" +
                 "\r\n" +
                 "                LogWrite(\"OK\");\r\n" +
                 "            }\r\n" +
@@ -126,9 +126,9 @@ namespace AutoUpdateHelper
                 "                File.Delete(name);\r\n" +
                 "                LogWrite(\"OK\");\r\n" +
                 "            }\r\n" +
-                "            if (name.Contains('\\\\'))\r\n" +
+                "            if (name.Contains(Path.DirectorySeparatorChar))\r\n" +
                 "            {\r\n" +
-                "                string folderName = name.Remove(name.LastIndexOf('\\\\'));\r\n" +
+                "                string folderName = name.Remove(name.LastIndexOf(Path.DirectorySeparatorChar));\r\n" +
                 "                DirectoryInfo dInfo = new DirectoryInfo(folderName);\r\n" +
                 "                if (!dInfo.Exists)\r\n" +
                 "                {\r\n" +
@@ -139,7 +139,7 @@ namespace AutoUpdateHelper
                 "            }\r\n" +
                 "\r\n" +
                 "            LogWriteLine(\"Installing New File...\");\r\n" +
-                "            File.Move(@\"TempUpdate\\\" + name, name);\r\n" +
+                "            File.Move(Path.Combine(\"TempUpdate\", name), name);\r\n" +
                 "            LogWrite(\"OK\");\r\n" +
                 "        }\r\n" +
                 "\r\n" +
@@ -155,7 +155,7 @@ namespace AutoUpdateHelper
                 "            LogWriteLine(\"Checking Files Identicality...\");\r\n" +
                 "            bool res = false;\r\n" +
                 "            byte[] a1 = MD5.Create().ComputeHash(File.ReadAllBytes(fName));\r\n" +
-                "            byte[] a2 = MD5.Create().ComputeHash(File.ReadAllBytes(@\"TempUpdate\\\" + fName));\r\n" +
+                "            byte[] a2 = MD5.Create().ComputeHash(File.ReadAllBytes(Path.Combine(\"TempUpdate\", fName)));\r\n" +
                 "            if (a1.Length == a2.Length)\r\n" +
                 "            {\r\n" +
                 "                res = true;\r\n" +

@@ -73,7 +73,7 @@ namespace AutoUpdateHelper
         {
             string parentFile = null;
 
-            File.ReadAllLines("TempUpdate\\ExtractedFiles.txt").ToList().ForEach(line =>
+            File.ReadAllLines(Path.Combine("TempUpdate", "ExtractedFiles.txt")).ToList().ForEach(line =>
                 {
                     // Each line is name:overwrite:parent:backup, with "1" as true and anything
                     // else as false. A line with fewer than four fields throws IndexOutOfRange and
@@ -119,7 +119,7 @@ namespace AutoUpdateHelper
                 // A parent name must end in ".parent". "App.exe.parent" becomes "App.exe", and the
                 // staged file is renamed in TempUpdate so the later move uses the plain name.
                 name = name.Substring(0, name.Length - ".parent".Length);
-                File.Move(("TempUpdate\\" + oldName), ("TempUpdate\\" + name));
+                File.Move(Path.Combine("TempUpdate", oldName), Path.Combine("TempUpdate", name));
 
                 LogWrite("OK");
             }
@@ -159,11 +159,11 @@ namespace AutoUpdateHelper
                 File.Delete(name);
                 LogWrite("OK");
             }
-            if (name.Contains('\\'))
+            if (name.Contains(Path.DirectorySeparatorChar))
             {
                 // This handles nested targets. For "Assets\img\b.png" the folder "Assets\img" is
                 // created before the move.
-                string folderName = name.Remove(name.LastIndexOf('\\'));
+                string folderName = name.Remove(name.LastIndexOf(Path.DirectorySeparatorChar));
                 DirectoryInfo dInfo = new DirectoryInfo(folderName); //MyApp\Assets\ball.png => 'MyApp\Assets'
                 if (!dInfo.Exists)
                 {
@@ -176,7 +176,7 @@ namespace AutoUpdateHelper
             LogWriteLine("Installing New File...");
             // File.Move fails if the target exists. That is why the original is deleted above
             // whenever overwrite is on.
-            File.Move("TempUpdate\\" + name, name);
+            File.Move(Path.Combine("TempUpdate", name), name);
             LogWrite("OK");
         }
 
@@ -199,7 +199,7 @@ namespace AutoUpdateHelper
             // Both files are read fully into memory, so memory use grows with file size. Each path
             // is relative to the working directory.
             byte[] a1 = MD5.Create().ComputeHash(File.ReadAllBytes(fName));
-            byte[] a2 = MD5.Create().ComputeHash(File.ReadAllBytes("TempUpdate\\" + fName));
+            byte[] a2 = MD5.Create().ComputeHash(File.ReadAllBytes(Path.Combine("TempUpdate", fName)));
             // Digests from MD5 always have the same length. The length test only guards the byte
             // loop.
             if (a1.Length == a2.Length)
