@@ -166,6 +166,7 @@ namespace AutoUpdateHelper
                     this.panel_Buttom.Controls.Remove(pBar);
                     pBar.Dispose();
                     this.panel_Buttom.Controls.Add(this.button_Download);
+                    this.button_Download.BringToFront();
                     return;
                 }
             };
