@@ -71,9 +71,24 @@ namespace AutoUpdateHelper.Tests
             bWorker.DoWork += (sen, eve) => work(bWorker);
             bWorker.ProgressChanged += progress;
             bWorker.RunWorkerCompleted += (sen, eve) => completed = eve;
+            SynchronizationContext previous = SynchronizationContext.Current;
+            SynchronizationContext.SetSynchronizationContext(new InOrder());
             bWorker.RunWorkerAsync();
+            SynchronizationContext.SetSynchronizationContext(previous);
             WaitFor(() => completed != null);
             return completed;
+        }
+
+        /// <summary>
+        /// Runs a worker's events at once and in order on its own thread. Without a UI thread's
+        /// context they would go to the thread pool in any order.
+        /// </summary>
+        private class InOrder : SynchronizationContext
+        {
+            public override void Post(SendOrPostCallback d, object state)
+            {
+                d(state);
+            }
         }
 
         /// <summary>

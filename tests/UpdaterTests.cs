@@ -15,18 +15,10 @@ namespace AutoUpdateHelper.Tests
         {
             File.WriteAllLines(Path.Combine("TempUpdate", "ExtractedFiles.txt"), extractedFiles);
             Assert.True(LiveCompiler.CompileUpdateHelper());
-            var start = new ProcessStartInfo("mono", "Updater.exe")
-            {
-                UseShellExecute = false,
-                RedirectStandardInput = true,
-                RedirectStandardOutput = true,
-                RedirectStandardError = true
-            };
+            var start = new ProcessStartInfo("mono", "Updater.exe") { UseShellExecute = false, RedirectStandardInput = true };
             using (Process helper = Process.Start(start))
             {
                 helper.StandardInput.Close();
-                helper.StandardOutput.ReadToEndAsync();
-                helper.StandardError.ReadToEndAsync();
                 Assert.True(helper.WaitForExit(30000));
             }
             return File.ReadAllText("UpdateLog.log");
