@@ -87,6 +87,10 @@ namespace AutoUpdateHelper
                 this.bWorker.ReportProgress(-1, 100);
                 this.bWorker.ReportProgress(-2, "Extracting . . .");
                 Extractor.ExtractUpdateFile(this.bWorker);
+                if (this.bWorker.CancellationPending)
+                {
+                    eve.Cancel = true;
+                }
             };
             // Progress protocol, run on the UI thread. -3 with text sets the step label; -2 with
             // text sets the info label. -1 with an int resets the bar and sets that int as its

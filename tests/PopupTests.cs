@@ -1,5 +1,7 @@
 using System;
 using System.Drawing;
+using System.IO;
+using System.IO.Compression;
 using System.Threading;
 using System.Windows.Forms;
 using Xunit;
@@ -75,6 +77,40 @@ namespace AutoUpdateHelper.Tests
                 Assert.False(popup.IsDisposed);
                 Assert.Same(download, Find<Panel>(popup, "panel_Buttom").Controls[0]);
             }
+        }
+
+        [Fact]
+        public void CloseDuringTheExtractionAbortsItBeforeTheHelperIsBuilt()
+        {
+            // A small file, then 256 MB of zeros that take a while to unpack.
+            var archive = new MemoryStream();
+            using (var zip = new ZipArchive(archive, ZipArchiveMode.Create, true))
+            {
+                zip.CreateEntry("a.txt");
+                using (Stream big = zip.CreateEntry("big.bin").Open())
+                {
+                    for (int i = 0; i < 4096; i++)
+                    {
+                        big.Write(new byte[65536], 0, 65536);
+                    }
+                }
+            }
+            AutoUpdateHelper.UpdateFileUrl = Serve(response =>
+            {
+                response.ContentLength64 = archive.Length;
+                response.OutputStream.Write(archive.ToArray(), 0, (int)archive.Length);
+            });
+            using (var popup = new Form_NewVersionAvailable())
+            {
+                popup.Show();
+                Find<Button>(popup, "button_Download").PerformClick();
+                WaitFor(() => Find<Label>(popup, "label_StepInfo").Text == "a.txt");
+
+                Find<Button>(popup, "button_Close").PerformClick();
+                WaitFor(() => Find<Label>(popup, "label_DownloadInfo").Text == "! Operation Aborted !");
+                Assert.False(File.Exists("Updater.exe"));
+            }
+            Directory.Delete("TempUpdate", true);
         }
     }
 }
