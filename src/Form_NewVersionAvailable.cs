@@ -158,7 +158,7 @@ namespace AutoUpdateHelper
                     this.button_Download.BringToFront();
                     return;
                 }
-                if (LiveCompiler.CompileUpdateHelper() == true)
+                if (LiveCompiler.CompileUpdateHelper())
                 {
                     Process.Start("Updater.exe");
                     // Ends the process at once, without the usual form closing.

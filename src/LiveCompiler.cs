@@ -65,9 +65,9 @@ namespace AutoUpdateHelper
                 "                {\r\n" +
                 "                    string[] values = line.Split(':');\r\n" +
                 "                    string fName = values[0];\r\n" +
-                "                    bool isForceOverwrite = values[1] == \"1\" ? true : false;\r\n" +
-                "                    bool isParentFile = values[2] == \"1\" ? true : false;\r\n" +
-                "                    bool isCreateBackup = values[3] == \"1\" ? true : false;\r\n" +
+                "                    bool isForceOverwrite = values[1] == \"1\";\r\n" +
+                "                    bool isParentFile = values[2] == \"1\";\r\n" +
+                "                    bool isCreateBackup = values[3] == \"1\";\r\n" +
                 "\r\n" +
                 "                    LogWriteLine(String.Format(\"Installing File: '{0}', Parent: {1}, Overwrite: {2}, Backup: {3}\", fName, isParentFile ? \"Y\" : \"N\", isForceOverwrite ? \"Y\" : \"N\", isCreateBackup ? \"Y\" : \"N\"));\r\n" +
                 "\r\n" +

@@ -80,9 +80,9 @@ namespace AutoUpdateHelper
                     // ends the whole update.
                     string[] values = line.Split(':'); //0:1:1:0
                     string fName = values[0];
-                    bool isForceOverwrite = values[1] == "1" ? true : false;
-                    bool isParentFile = values[2] == "1" ? true : false;
-                    bool isCreateBackup = values[3] == "1" ? true : false;
+                    bool isForceOverwrite = values[1] == "1";
+                    bool isParentFile = values[2] == "1";
+                    bool isCreateBackup = values[3] == "1";
 
                     LogWriteLine(String.Format("Installing File: '{0}', Parent: {1}, Overwrite: {2}, Backup: {3}",
                         fName,
@@ -105,7 +105,7 @@ namespace AutoUpdateHelper
 
         static void InstallFile(string name, bool overwrite, bool parentFile, bool backup)
         {
-            LogWriteLine(String.Format("Source File: '{0}'", ("TempUpdate\\" + name)));
+            LogWriteLine(String.Format("Source File: '{0}'", "TempUpdate\\" + name));
 
             // The listed name is checked before any file is touched. Names that resolve outside
             // the working directory (for example "..\x") throw.
