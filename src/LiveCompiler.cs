@@ -154,13 +154,13 @@ namespace AutoUpdateHelper
                 "        {\r\n" +
                 "            LogWriteLine(\"Checking Files Identicality...\");\r\n" +
                 "            bool res = false;\r\n" +
-                "            byte[] a1 = MD5.Create().ComputeHash(File.ReadAllBytes(fName));\r\n" +
-                "            byte[] a2 = MD5.Create().ComputeHash(File.ReadAllBytes(Path.Combine(\"TempUpdate\", fName)));\r\n" +
-                "            if (a1.Length == a2.Length)\r\n" +
+                "            byte[] oldHash = MD5.Create().ComputeHash(File.ReadAllBytes(fName));\r\n" +
+                "            byte[] newHash = MD5.Create().ComputeHash(File.ReadAllBytes(Path.Combine(\"TempUpdate\", fName)));\r\n" +
+                "            if (oldHash.Length == newHash.Length)\r\n" +
                 "            {\r\n" +
                 "                res = true;\r\n" +
-                "                for (int i = 0; i < a1.Length; i++)\r\n" +
-                "                    if (a1[i] != a2[i])\r\n" +
+                "                for (int i = 0; i < oldHash.Length; i++)\r\n" +
+                "                    if (oldHash[i] != newHash[i])\r\n" +
                 "                    {\r\n" +
                 "                        res = false;\r\n" +
                 "                        break;\r\n" +
@@ -172,11 +172,11 @@ namespace AutoUpdateHelper
                 "\r\n" +
                 "        static void LogWriteLine(string text, bool writeTime = true)\r\n" +
                 "        {\r\n" +
-                "            string _text = writeTime ? String.Format(\"{0} | {1}\", DateTime.Now.ToString(\"HH:mm:ss\"), text) : text;\r\n" +
-                "            _text = \"\\r\\n\" + _text;\r\n" +
+                "            string entry = writeTime ? String.Format(\"{0} | {1}\", DateTime.Now.ToString(\"HH:mm:ss\"), text) : text;\r\n" +
+                "            entry = \"\\r\\n\" + entry;\r\n" +
                 "            using (StreamWriter sWriter = new StreamWriter(\"UpdateLog.log\", true))\r\n" +
-                "                sWriter.Write(_text);\r\n" +
-                "            Console.Write(_text);\r\n" +
+                "                sWriter.Write(entry);\r\n" +
+                "            Console.Write(entry);\r\n" +
                 "        }\r\n" +
                 "\r\n" +
                 "        static void LogWrite(string text)\r\n" +
@@ -221,11 +221,11 @@ namespace AutoUpdateHelper
                     if (compile.Errors.Count > 0)
                     {
                         string msg = string.Empty;
-                        foreach (CompilerError x in compile.Errors)
+                        foreach (CompilerError error in compile.Errors)
                         {
                             // Every error text is gathered into one message, so a single box lists
                             // all of them.
-                            msg += "\n" + x.ErrorText;
+                            msg += "\n" + error.ErrorText;
                         }
                         MessageBox.Show(msg + "\n\nYou can get the new Application files in \"TempUpdate\"", "UpdateHelper Compilation Error", MessageBoxButtons.OK, MessageBoxIcon.Warning);
 

@@ -198,16 +198,16 @@ namespace AutoUpdateHelper
             bool res = false;
             // Both files are read fully into memory, so memory use grows with file size. Each path
             // is relative to the working directory.
-            byte[] a1 = MD5.Create().ComputeHash(File.ReadAllBytes(fName));
-            byte[] a2 = MD5.Create().ComputeHash(File.ReadAllBytes(Path.Combine("TempUpdate", fName)));
+            byte[] oldHash = MD5.Create().ComputeHash(File.ReadAllBytes(fName));
+            byte[] newHash = MD5.Create().ComputeHash(File.ReadAllBytes(Path.Combine("TempUpdate", fName)));
             // Digests from MD5 always have the same length. The length test only guards the byte
             // loop.
-            if (a1.Length == a2.Length)
+            if (oldHash.Length == newHash.Length)
             {
                 res = true;
-                for (int i = 0; i < a1.Length; i++)
+                for (int i = 0; i < oldHash.Length; i++)
                 {
-                    if (a1[i] != a2[i])
+                    if (oldHash[i] != newHash[i])
                     {
                         res = false;
                         break;
@@ -220,15 +220,15 @@ namespace AutoUpdateHelper
 
         static void LogWriteLine(string text, bool writeTime = true)
         {
-            string _text = writeTime ? String.Format("{0} | {1}", DateTime.Now.ToString("HH:mm:ss"), text) : text;
+            string entry = writeTime ? String.Format("{0} | {1}", DateTime.Now.ToString("HH:mm:ss"), text) : text;
             // Each entry begins on a new line, so LogWrite can append " OK" onto the same line as
             // the step it reports.
-            _text = "\r\n" + _text;
+            entry = "\r\n" + entry;
             // The log file is opened and closed on every write, so entries reach disk even if the
             // process dies mid-update.
             using (StreamWriter sWriter = new StreamWriter("UpdateLog.log", true))
-                sWriter.Write(_text);
-            Console.Write(_text);
+                sWriter.Write(entry);
+            Console.Write(entry);
         }
 
         static void LogWrite(string text)
