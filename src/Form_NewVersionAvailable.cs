@@ -16,17 +16,17 @@ namespace AutoUpdateHelper
     {
         private BackgroundWorker bWorker;
         private IContainer components;
-        private PictureBox pictureBox1;
+        private PictureBox pictureBox_Promotion;
         private Button button_Close;
-        private Panel panel1;
+        private Panel panel_Main;
         private RichTextBox richTextBox_ChangeLog;
         private Label label_ProductNameVersion;
         private Panel panel_Buttom;
         private Button button_Download;
-        private Label label2;
+        private Label label_Changelog;
         private Label label_DownloadInfo;
         private Label label_StepInfo;
-        private PictureBox pictureBox2;
+        private PictureBox pictureBox_Logo;
 
         public Form_NewVersionAvailable()
         {
@@ -34,12 +34,12 @@ namespace AutoUpdateHelper
             this.label_ProductNameVersion.Text = AutoUpdateHelper.ProductNameVersion;
             this.richTextBox_ChangeLog.Text = AutoUpdateHelper.Changelog;
             this.MouseDown += FormDrag.ctrl_MouseDown;
-            this.panel1.MouseDown += FormDrag.ctrl_MouseDown;
-            this.pictureBox1.MouseDown += FormDrag.ctrl_MouseDown;
+            this.panel_Main.MouseDown += FormDrag.ctrl_MouseDown;
+            this.pictureBox_Promotion.MouseDown += FormDrag.ctrl_MouseDown;
             this.label_ProductNameVersion.MouseDown += FormDrag.ctrl_MouseDown;
             this.label_DownloadInfo.MouseDown += FormDrag.ctrl_MouseDown;
             this.label_StepInfo.MouseDown += FormDrag.ctrl_MouseDown;
-            this.pictureBox2.MouseDown += FormDrag.ctrl_MouseDown;
+            this.pictureBox_Logo.MouseDown += FormDrag.ctrl_MouseDown;
         }
 
         private void button_Download_Click(object sender, EventArgs e)
@@ -218,59 +218,59 @@ namespace AutoUpdateHelper
 
         private void InitializeComponent()
         {
-            this.panel1 = new Panel();
-            this.pictureBox2 = new PictureBox();
-            this.label2 = new Label();
+            this.panel_Main = new Panel();
+            this.pictureBox_Logo = new PictureBox();
+            this.label_Changelog = new Label();
             this.richTextBox_ChangeLog = new RichTextBox();
             this.label_ProductNameVersion = new Label();
             this.panel_Buttom = new Panel();
             this.button_Download = new Button();
             this.label_StepInfo = new Label();
             this.label_DownloadInfo = new Label();
-            this.pictureBox1 = new PictureBox();
+            this.pictureBox_Promotion = new PictureBox();
             this.button_Close = new Button();
-            this.panel1.SuspendLayout();
-            ((System.ComponentModel.ISupportInitialize)(this.pictureBox2)).BeginInit();
+            this.panel_Main.SuspendLayout();
+            ((System.ComponentModel.ISupportInitialize)(this.pictureBox_Logo)).BeginInit();
             this.panel_Buttom.SuspendLayout();
-            ((System.ComponentModel.ISupportInitialize)(this.pictureBox1)).BeginInit();
+            ((System.ComponentModel.ISupportInitialize)(this.pictureBox_Promotion)).BeginInit();
             this.SuspendLayout();
             /*
-             * Form_NewVersionAvailable.panel1
+             * Form_NewVersionAvailable.panel_Main
              */
-            this.panel1.BackColor = System.Drawing.Color.FromArgb(64, 64, 64);
-            this.panel1.Controls.Add(this.pictureBox2);
-            this.panel1.Controls.Add(this.label2);
-            this.panel1.Controls.Add(this.richTextBox_ChangeLog);
-            this.panel1.Controls.Add(this.label_ProductNameVersion);
-            this.panel1.Controls.Add(this.panel_Buttom);
-            this.panel1.Controls.Add(this.pictureBox1);
-            this.panel1.Controls.Add(this.button_Close);
-            this.panel1.Location = new System.Drawing.Point(9, 9);
-            this.panel1.Margin = new Padding(0);
-            this.panel1.Name = "panel1";
-            this.panel1.Size = new System.Drawing.Size(558, 263);
-            this.panel1.TabIndex = 2;
+            this.panel_Main.BackColor = System.Drawing.Color.FromArgb(64, 64, 64);
+            this.panel_Main.Controls.Add(this.pictureBox_Logo);
+            this.panel_Main.Controls.Add(this.label_Changelog);
+            this.panel_Main.Controls.Add(this.richTextBox_ChangeLog);
+            this.panel_Main.Controls.Add(this.label_ProductNameVersion);
+            this.panel_Main.Controls.Add(this.panel_Buttom);
+            this.panel_Main.Controls.Add(this.pictureBox_Promotion);
+            this.panel_Main.Controls.Add(this.button_Close);
+            this.panel_Main.Location = new System.Drawing.Point(9, 9);
+            this.panel_Main.Margin = new Padding(0);
+            this.panel_Main.Name = "panel_Main";
+            this.panel_Main.Size = new System.Drawing.Size(558, 263);
+            this.panel_Main.TabIndex = 2;
             /*
-             * Form_NewVersionAvailable.pictureBox2
+             * Form_NewVersionAvailable.pictureBox_Logo
              */
-            this.pictureBox2.Image = Resources.LantaVan3;
-            this.pictureBox2.Location = new System.Drawing.Point(3, 232);
-            this.pictureBox2.Name = "pictureBox2";
-            this.pictureBox2.Size = new System.Drawing.Size(171, 28);
-            this.pictureBox2.SizeMode = PictureBoxSizeMode.Zoom;
-            this.pictureBox2.TabIndex = 6;
-            this.pictureBox2.TabStop = false;
+            this.pictureBox_Logo.Image = Resources.LantaVan3;
+            this.pictureBox_Logo.Location = new System.Drawing.Point(3, 232);
+            this.pictureBox_Logo.Name = "pictureBox_Logo";
+            this.pictureBox_Logo.Size = new System.Drawing.Size(171, 28);
+            this.pictureBox_Logo.SizeMode = PictureBoxSizeMode.Zoom;
+            this.pictureBox_Logo.TabIndex = 6;
+            this.pictureBox_Logo.TabStop = false;
             /*
-             * Form_NewVersionAvailable.label2
+             * Form_NewVersionAvailable.label_Changelog
              */
-            this.label2.AutoSize = true;
-            this.label2.Font = new System.Drawing.Font("Segoe UI", 8.25F, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point, 177);
-            this.label2.ForeColor = System.Drawing.SystemColors.Control;
-            this.label2.Location = new System.Drawing.Point(186, 38);
-            this.label2.Name = "label2";
-            this.label2.Size = new System.Drawing.Size(67, 13);
-            this.label2.TabIndex = 5;
-            this.label2.Text = "Changelog:";
+            this.label_Changelog.AutoSize = true;
+            this.label_Changelog.Font = new System.Drawing.Font("Segoe UI", 8.25F, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point, 177);
+            this.label_Changelog.ForeColor = System.Drawing.SystemColors.Control;
+            this.label_Changelog.Location = new System.Drawing.Point(186, 38);
+            this.label_Changelog.Name = "label_Changelog";
+            this.label_Changelog.Size = new System.Drawing.Size(67, 13);
+            this.label_Changelog.TabIndex = 5;
+            this.label_Changelog.Text = "Changelog:";
             /*
              * Form_NewVersionAvailable.richTextBox_ChangeLog
              */
@@ -344,16 +344,16 @@ namespace AutoUpdateHelper
             this.label_DownloadInfo.Text = "* Existing customized files will be overwritten";
             this.label_DownloadInfo.TextAlign = System.Drawing.ContentAlignment.MiddleCenter;
             /*
-             * Form_NewVersionAvailable.pictureBox1
+             * Form_NewVersionAvailable.pictureBox_Promotion
              */
-            this.pictureBox1.Dock = DockStyle.Left;
-            this.pictureBox1.Image = Resources.promotion_new;
-            this.pictureBox1.Location = new System.Drawing.Point(0, 0);
-            this.pictureBox1.Name = "pictureBox1";
-            this.pictureBox1.Size = new System.Drawing.Size(180, 263);
-            this.pictureBox1.SizeMode = PictureBoxSizeMode.Zoom;
-            this.pictureBox1.TabIndex = 0;
-            this.pictureBox1.TabStop = false;
+            this.pictureBox_Promotion.Dock = DockStyle.Left;
+            this.pictureBox_Promotion.Image = Resources.promotion_new;
+            this.pictureBox_Promotion.Location = new System.Drawing.Point(0, 0);
+            this.pictureBox_Promotion.Name = "pictureBox_Promotion";
+            this.pictureBox_Promotion.Size = new System.Drawing.Size(180, 263);
+            this.pictureBox_Promotion.SizeMode = PictureBoxSizeMode.Zoom;
+            this.pictureBox_Promotion.TabIndex = 0;
+            this.pictureBox_Promotion.TabStop = false;
             /*
              * Form_NewVersionAvailable.button_Close
              */
@@ -378,7 +378,7 @@ namespace AutoUpdateHelper
             this.AutoScaleMode = AutoScaleMode.Font;
             this.BackColor = System.Drawing.Color.DimGray;
             this.ClientSize = new System.Drawing.Size(576, 281);
-            this.Controls.Add(this.panel1);
+            this.Controls.Add(this.panel_Main);
             this.FormBorderStyle = FormBorderStyle.None;
             this.MaximizeBox = false;
             this.MinimizeBox = false;
@@ -388,11 +388,11 @@ namespace AutoUpdateHelper
             this.StartPosition = FormStartPosition.CenterScreen;
             this.TopMost = true;
             this.Shown += new System.EventHandler(this.Form_NewVersionAvailable_Shown);
-            this.panel1.ResumeLayout(false);
-            this.panel1.PerformLayout();
-            ((System.ComponentModel.ISupportInitialize)(this.pictureBox2)).EndInit();
+            this.panel_Main.ResumeLayout(false);
+            this.panel_Main.PerformLayout();
+            ((System.ComponentModel.ISupportInitialize)(this.pictureBox_Logo)).EndInit();
             this.panel_Buttom.ResumeLayout(false);
-            ((System.ComponentModel.ISupportInitialize)(this.pictureBox1)).EndInit();
+            ((System.ComponentModel.ISupportInitialize)(this.pictureBox_Promotion)).EndInit();
             this.ResumeLayout(false);
         }
     }

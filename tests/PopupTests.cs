@@ -36,7 +36,7 @@ namespace AutoUpdateHelper.Tests
             {
                 popup.Show();
                 popup.Location = new Point(100, 100);
-                var panel = Find<Panel>(popup, "panel1");
+                var panel = Find<Panel>(popup, "panel_Main");
 
                 Cursor.Position = new Point(150, 150);
                 Raise(panel, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, 41, 41, 0));
