@@ -172,11 +172,11 @@ namespace AutoUpdateHelper
                 "\r\n" +
                 "        static void LogWriteLine(string text, bool writeTime = true)\r\n" +
                 "        {\r\n" +
-                "            string entry = writeTime ? String.Format(\"{0} | {1}\", DateTime.Now.ToString(\"HH:mm:ss\"), text) : text;\r\n" +
-                "            entry = \"\\r\\n\" + entry;\r\n" +
+                "            string _text = writeTime ? String.Format(\"{0} | {1}\", DateTime.Now.ToString(\"HH:mm:ss\"), text) : text;\r\n" +
+                "            _text = \"\\r\\n\" + _text;\r\n" +
                 "            using (StreamWriter sWriter = new StreamWriter(\"UpdateLog.log\", true))\r\n" +
-                "                sWriter.Write(entry);\r\n" +
-                "            Console.Write(entry);\r\n" +
+                "                sWriter.Write(_text);\r\n" +
+                "            Console.Write(_text);\r\n" +
                 "        }\r\n" +
                 "\r\n" +
                 "        static void LogWrite(string text)\r\n" +

@@ -220,15 +220,15 @@ namespace AutoUpdateHelper
 
         static void LogWriteLine(string text, bool writeTime = true)
         {
-            string entry = writeTime ? String.Format("{0} | {1}", DateTime.Now.ToString("HH:mm:ss"), text) : text;
+            string _text = writeTime ? String.Format("{0} | {1}", DateTime.Now.ToString("HH:mm:ss"), text) : text;
             // Each entry begins on a new line, so LogWrite can append " OK" onto the same line as
             // the step it reports.
-            entry = "\r\n" + entry;
+            _text = "\r\n" + _text;
             // The log file is opened and closed on every write, so entries reach disk even if the
             // process dies mid-update.
             using (StreamWriter sWriter = new StreamWriter("UpdateLog.log", true))
-                sWriter.Write(entry);
-            Console.Write(entry);
+                sWriter.Write(_text);
+            Console.Write(_text);
         }
 
         static void LogWrite(string text)
