@@ -1,4 +1,5 @@
 using System;
+using System.ComponentModel;
 using System.Drawing;
 using System.IO;
 using System.IO.Compression;
@@ -10,6 +11,15 @@ namespace AutoUpdateHelper.Tests
 {
     public class PopupTests : InWorkingFolder
     {
+        static PopupTests()
+        {
+            // Without a sound card ALSA's default device holds up the next download by seconds
+            // after each notification sound. Its null device takes the sound at once.
+            string config = Path.Combine(Path.GetTempPath(), "AutoUpdateHelperTests.asoundrc");
+            File.WriteAllText(config, "pcm.!default { type null }\n");
+            Environment.SetEnvironmentVariable("ALSA_CONFIG_PATH", config);
+        }
+
         [Fact]
         public void ShowsTheReleaseSwapsTheCloseImageOnHoverAndCloses()
         {
@@ -82,18 +92,10 @@ namespace AutoUpdateHelper.Tests
         [Fact]
         public void CloseDuringTheExtractionAbortsItBeforeTheHelperIsBuilt()
         {
-            // A small file, then 256 MB of zeros that take a while to unpack.
             var archive = new MemoryStream();
             using (var zip = new ZipArchive(archive, ZipArchiveMode.Create, true))
             {
                 zip.CreateEntry("a.txt");
-                using (Stream big = zip.CreateEntry("big.bin").Open())
-                {
-                    for (int i = 0; i < 4096; i++)
-                    {
-                        big.Write(new byte[65536], 0, 65536);
-                    }
-                }
             }
             AutoUpdateHelper.UpdateFileUrl = Serve(response =>
             {
@@ -103,14 +105,47 @@ namespace AutoUpdateHelper.Tests
             using (var popup = new Form_NewVersionAvailable())
             {
                 popup.Show();
+                var hold = new HoldAt("a.txt");
+                SynchronizationContext previous = SynchronizationContext.Current;
+                // The form's new progress bar would put the window's context back in place.
+                WindowsFormsSynchronizationContext.AutoInstall = false;
+                SynchronizationContext.SetSynchronizationContext(hold);
                 Find<Button>(popup, "button_Download").PerformClick();
+                SynchronizationContext.SetSynchronizationContext(previous);
+                WindowsFormsSynchronizationContext.AutoInstall = true;
                 WaitFor(() => Find<Label>(popup, "label_StepInfo").Text == "a.txt");
 
                 Find<Button>(popup, "button_Close").PerformClick();
+                hold.Released.Set();
                 WaitFor(() => Find<Label>(popup, "label_DownloadInfo").Text == "! Operation Aborted !");
                 Assert.False(File.Exists("Updater.exe"));
             }
-            Directory.Delete("TempUpdate", true);
+        }
+
+        /// <summary>
+        /// Hands the form's worker events to the window as usual, but holds the worker where it
+        /// reports the given step until Released is set, so Close comes in mid-extraction.
+        /// </summary>
+        private class HoldAt : SynchronizationContext
+        {
+            public readonly ManualResetEvent Released = new ManualResetEvent(false);
+            private readonly SynchronizationContext window = SynchronizationContext.Current;
+            private readonly string step;
+
+            public HoldAt(string step)
+            {
+                this.step = step;
+            }
+
+            public override void Post(SendOrPostCallback d, object state)
+            {
+                window.Post(d, state);
+                var progress = state as ProgressChangedEventArgs;
+                if (progress != null && step.Equals(progress.UserState))
+                {
+                    Released.WaitOne();
+                }
+            }
         }
     }
 }
